@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace MagicaCloth2;
 
-public enum ClothUpdateMode { Normal, UnityPhysics, Unscaled }
+public enum ClothUpdateMode { Normal }
 
 public enum VertexAttribute { Invalid, Move, Fixed }
 
@@ -27,8 +27,8 @@ public sealed class CurveSerializeData
 
 public sealed class CullingSettings
 {
-	public enum CameraCullingMode { Off, Reset, Keep }
-	public enum CameraCullingMethod { AutomaticRenderer, ManualRenderer }
+	public enum CameraCullingMode { Off }
+	public enum CameraCullingMethod { AutomaticRenderer }
 	public CameraCullingMode cameraCullingMode;
 	public CameraCullingMethod cameraCullingMethod;
 	public List<Renderer> cameraCullingRenderers = [];
@@ -43,7 +43,7 @@ public sealed class WindSettings
 
 public sealed class InertiaConstraint
 {
-	public enum TeleportMode { None, Reset, Keep }
+	public enum TeleportMode { None, Reset }
 	public float worldInertia = 1f;
 	public float localInertia = 1f;
 	public CheckSliderSerializeData particleSpeedLimit = new();
@@ -68,7 +68,7 @@ public sealed class MotionConstraint
 
 public sealed class ClothSerializeData
 {
-	public enum PaintMode { Manual, Texture_Fixed_Move }
+	public enum PaintMode { Manual }
 	public ClothProcess.ClothType clothType;
 	public ClothUpdateMode updateMode;
 	public List<Renderer> sourceRenderers = [];
@@ -101,7 +101,7 @@ public struct ResultCode(string result, string information = "")
 
 public sealed class ClothProcess
 {
-	public enum ClothType { MeshCloth, BoneCloth }
+	public enum ClothType { MeshCloth }
 	public ResultCode Result { get; internal set; } = new("None");
 	public void Dispose() { }
 }
