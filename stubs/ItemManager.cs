@@ -8,13 +8,7 @@ namespace ItemManager;
 public class Item
 {
 	private static readonly HashSet<GameObject> Registered = [];
-	public readonly GameObject Prefab;
-
-	public Item(GameObject prefab)
-	{
-		Prefab = prefab;
-		Registered.Add(prefab);
-	}
+	public Item(GameObject prefab) => Registered.Add(prefab);
 
 	public static bool OwnsPrefab(GameObject prefab) => Registered.Contains(prefab);
 }
