@@ -184,8 +184,8 @@ namespace miviro {
 				data.clothType = ClothProcess.ClothType.MeshCloth;
 				data.updateMode = ClothUpdateMode.Normal;
 				data.sourceRenderers.Add(renderer);
-				data.cullingSettings.cameraCullingMode = (CullingSettings.CameraCullingMode)10;
-				data.cullingSettings.cameraCullingMethod = (CullingSettings.CameraCullingMethod)10;
+				data.cullingSettings.cameraCullingMode = CullingSettings.CameraCullingMode.Reset;
+				data.cullingSettings.cameraCullingMethod = CullingSettings.CameraCullingMethod.ManualRenderer;
 				data.cullingSettings.cameraCullingRenderers.Add(renderer);
 				data.cullingSettings.distanceCullingLength.SetValue(true, 35f);
 				data.paintMode = ClothSerializeData.PaintMode.Manual;

@@ -27,8 +27,8 @@ public sealed class CurveSerializeData
 
 public sealed class CullingSettings
 {
-	public enum CameraCullingMode { Off }
-	public enum CameraCullingMethod { AutomaticRenderer }
+	public enum CameraCullingMode { Off, Reset = 10 }
+	public enum CameraCullingMethod { AutomaticRenderer, ManualRenderer = 10 }
 	public CameraCullingMode cameraCullingMode;
 	public CameraCullingMethod cameraCullingMethod;
 	public List<Renderer> cameraCullingRenderers = [];
