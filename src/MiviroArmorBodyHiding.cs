@@ -26,7 +26,7 @@ internal static class ArmorBodyHiding
 			// VisEquipment stores.
 			string prefab = name[(name.LastIndexOf("bsmith.", StringComparison.Ordinal) + 7)..];
 			// A second resource with the same prefab name makes Dictionary.Add throw.
-			Profiles.Add(StringExtensionMethods.GetStableHashCode(prefab[..^4]), Parse(reader.ReadToEnd()));
+			Profiles.Add(prefab[..^4].GetStableHashCode(), Parse(reader.ReadToEnd()));
 		}
 
 		miviroPlugin.miviroLogger.LogInfo($"Body hiding: {Profiles.Count} embedded profiles loaded.");

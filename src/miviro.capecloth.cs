@@ -60,7 +60,7 @@ namespace miviro {
 			}
 			// A particle left unused is still accepted when a used particle sits at the same
 			// position with the same fixed/moving state, as happens with split seam vertices.
-			for (int p = 0; p < particles.Length; ++p) if (!used[p] && !Enumerable.Any(Enumerable.Range(0, particles.Length), j => used[j] && (particles[p] - particles[j]).sqrMagnitude <= duplicateToleranceSqr && coefficients[p].maxDistance <= 0f == coefficients[j].maxDistance <= 0f)) throw new InvalidOperationException("Some cloth particles do not match the renderer.");
+			for (int p = 0; p < particles.Length; ++p) if (!used[p] && !Enumerable.Range(0, particles.Length).Any(j => used[j] && (particles[p] - particles[j]).sqrMagnitude <= duplicateToleranceSqr && coefficients[p].maxDistance <= 0f == coefficients[j].maxDistance <= 0f)) throw new InvalidOperationException("Some cloth particles do not match the renderer.");
 			return matches;
 		}
 
