@@ -149,11 +149,11 @@ internal sealed class ArmorBodyHidingController : MonoBehaviour
 	{
 		if (vertex < 0 || vertex >= weights.Length) return false;
 		BoneWeight w = weights[vertex];
-		float single = Mathf.Max(w.weight0, w.weight1, w.weight2, w.weight3);
+		float strongest = Mathf.Max(w.weight0, w.weight1, w.weight2, w.weight3);
 		// A bone counts when its weight is over 90% of the vertex's strongest weight; vertices
 		// with all weights zero are never hidden.
-		return single > 0f && ((hidden.Contains(w.boneIndex0) && w.weight0 / single > 0.9f) || (hidden.Contains(w.boneIndex1) && w.weight1 / single > 0.9f)
-			|| (hidden.Contains(w.boneIndex2) && w.weight2 / single > 0.9f) || (hidden.Contains(w.boneIndex3) && w.weight3 / single > 0.9f));
+		return strongest > 0f && ((hidden.Contains(w.boneIndex0) && w.weight0 / strongest > 0.9f) || (hidden.Contains(w.boneIndex1) && w.weight1 / strongest > 0.9f)
+			|| (hidden.Contains(w.boneIndex2) && w.weight2 / strongest > 0.9f) || (hidden.Contains(w.boneIndex3) && w.weight3 / strongest > 0.9f));
 	}
 
 	private void Release()

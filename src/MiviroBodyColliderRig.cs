@@ -152,7 +152,7 @@ internal sealed class MiviroBodyColliderRig : MonoBehaviour
 
 		float height = cachedHeight;
 		Vector3 parentUp = transform.up;
-		Quaternion hipsRotation = transform.rotation;
+		Quaternion bodyRotation = transform.rotation;
 		bool parentScaleIsUniform = parentScale.x > 0f
 			&& Mathf.Abs(parentScale.x - parentScale.y) < 0.00001f
 			&& Mathf.Abs(parentScale.x - parentScale.z) < 0.00001f;
@@ -167,7 +167,7 @@ internal sealed class MiviroBodyColliderRig : MonoBehaviour
 			Transform target = segment.Target!;
 			// Capsules point along local Y, so the rotation maps Y onto the bone axis; a
 			// zero-length segment such as Head falls back to the body's rotation.
-			target.SetPositionAndRotation((start + end) * 0.5f, axis.sqrMagnitude > 0.000001f ? Quaternion.FromToRotation(Vector3.up, axis.normalized) : hipsRotation);
+			target.SetPositionAndRotation((start + end) * 0.5f, axis.sqrMagnitude > 0.000001f ? Quaternion.FromToRotation(Vector3.up, axis.normalized) : bodyRotation);
 			// Uniform scale is cancelled once per change by the inverse factor, so capsule sizes
 			// stay in world units when the character is scaled.
 			if (parentScaleIsUniform)

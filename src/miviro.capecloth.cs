@@ -137,11 +137,11 @@ namespace miviro {
 		/// Converts one Unity Cloth to MagicaCloth. Any exception before the build starts restores
 		/// the Unity Cloth instead of propagating.
 		/// </summary>
-		internal void Begin(Cloth cloth, SkinnedMeshRenderer renderer, string prefab, bool isChestCloth, List<ColliderComponent> colliders, Player player) {
+		internal void Begin(Cloth cloth, SkinnedMeshRenderer renderer, string prefabName, bool isChestCloth, List<ColliderComponent> colliders, Player player) {
 			legacy = cloth;
 			source = renderer;
 			originalMesh = renderer.sharedMesh;
-			itemName = prefab;
+			itemName = prefabName;
 			try {
 				// Vertex positions must be read on the CPU for matching, so the mesh has to be
 				// readable.
@@ -165,9 +165,9 @@ namespace miviro {
 				VertexAttribute[] vertices = new VertexAttribute[matches.Length];
 				int fixedCount = 0;
 				for (int v = 0; v < matches.Length; ++v) {
-					bool @fixed = coefficients[matches[v]].maxDistance <= 0f;
-					vertices[v] = @fixed ? VertexAttribute.Fixed : VertexAttribute.Move;
-					if (@fixed) ++fixedCount;
+					bool isFixed = coefficients[matches[v]].maxDistance <= 0f;
+					vertices[v] = isFixed ? VertexAttribute.Fixed : VertexAttribute.Move;
+					if (isFixed) ++fixedCount;
 				}
 				// Needs both kinds: with no fixed vertex the cape would fall freely, and with all
 				// fixed there is nothing to simulate.
