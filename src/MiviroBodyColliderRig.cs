@@ -150,7 +150,6 @@ internal sealed class MiviroBodyColliderRig : MonoBehaviour
 			lastPadding = padding;
 		}
 
-		float height = cachedHeight;
 		Vector3 parentUp = transform.up;
 		Quaternion bodyRotation = transform.rotation;
 		bool parentScaleIsUniform = parentScale.x > 0f
@@ -160,7 +159,7 @@ internal sealed class MiviroBodyColliderRig : MonoBehaviour
 		foreach (Segment segment in segments)
 		{
 			if (segment.Start == null || segment.End == null || segment.Collider == null) continue;
-			Vector3 offset = parentUp * (segment.UpOffsetRatio * height);
+			Vector3 offset = parentUp * (segment.UpOffsetRatio * cachedHeight);
 			Vector3 start = segment.Start.position + offset;
 			Vector3 end = segment.End.position + offset;
 			Vector3 axis = end - start;
@@ -187,7 +186,7 @@ internal sealed class MiviroBodyColliderRig : MonoBehaviour
 					1f / Mathf.Max(Mathf.Abs(scale.z), 0.000001f));
 			}
 			if (!updateRadii) continue;
-			float radius = segment.RadiusRatio * height + padding;
+			float radius = segment.RadiusRatio * cachedHeight + padding;
 			// Length is floored at 0.001 so a same-bone segment like Head still gets a valid
 			// capsule.
 			Vector3 size = new(radius, radius, Mathf.Max(axis.magnitude, 0.001f));

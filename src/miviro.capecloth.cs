@@ -72,8 +72,8 @@ namespace miviro {
 			/// </summary>
 			private static void Prefix(VisEquipment __instance, int itemHash, out AttachState? __state) {
 				__state = null;
-				if (!Enabled.Value || __instance.m_isPlayer == false || ObjectDB.instance == null) return;
-				GameObject prefab = ObjectDB.instance.GetItemPrefab(itemHash)!;
+				if (!Enabled.Value || !__instance.m_isPlayer || ObjectDB.instance == null) return;
+				GameObject? prefab = ObjectDB.instance.GetItemPrefab(itemHash);
 				// Only prefabs owned by this add-on that carry a Unity Cloth somewhere in their
 				// hierarchy are converted.
 				if (prefab == null || !ItemManager.Item.OwnsPrefab(prefab) || prefab.GetComponentInChildren<Cloth>(true) == null) return;
@@ -98,7 +98,7 @@ namespace miviro {
 						// Skips disabled cloths and ones already carrying an adapter, so
 						// reattaching never converts twice.
 						if (!cloth.enabled || cloth.GetComponent<MiviroCapeClothInstance>() != null) continue;
-						SkinnedMeshRenderer renderer = cloth.GetComponent<SkinnedMeshRenderer>()!;
+						SkinnedMeshRenderer? renderer = cloth.GetComponent<SkinnedMeshRenderer>();
 						// A renderer already driven by a MagicaCloth component is left alone.
 						if (renderer == null || instance.GetComponentsInChildren<MagicaCloth>(true).Any(c => c.SerializeData.sourceRenderers.Contains(renderer))) continue;
 						try {
